@@ -17,9 +17,10 @@ namespace LegendLauncher
 {
     public class Form1 : Form
     {
-        private string urlTxtUrl = "https://updates.example/Client/url.txt";
-        private string partsMd5Url = "https://updates.example/Client/parts_md5.txt";
-        private string patchUrlTxtUrl = "https://updates.example/Client/patch_url.txt";
+        private static string updateBaseUrl = Environment.GetEnvironmentVariable("LEGEND_UPDATE_BASE") ?? "https://updates.example/Client/";
+        private string urlTxtUrl = updateBaseUrl + "url.txt";
+        private string partsMd5Url = updateBaseUrl + "parts_md5.txt";
+        private string patchUrlTxtUrl = updateBaseUrl + "patch_url.txt";
         private int maxThreads = 4;
         private static readonly object partsFileLock = new object();
         private string installPath = "";
