@@ -81,7 +81,7 @@ namespace LegendLauncher.Tests
         public void FullInstall_FetchesEveryPartFromTheMirrorThatHasIt_JoinsChecksAndExtracts()
         {
             StartServer(Folder("client", ("Mir3Game.exe", "game"), ("data/map.txt", new string('m', 5000))));
-            // data.001 missing puts mirror1 last in the speed order, where part 2 starts.
+            // Part 1 starts on the first mirror of the speed order and part 2 on the second: one of them on mirror1.
             File.Delete(Path.Combine(published, "mirror1", "data.001.zip"));
             File.Delete(Path.Combine(published, "mirror1", "data.002.zip"));
 
