@@ -44,14 +44,15 @@ def publish(out, base, client, parts, mirrors, patch):
     for m in range(1, mirrors + 1):
         for i, chunk in enumerate(chunks, 1):
             write(os.path.join(out, f"mirror{m}", f"data.{i:03}.zip"), chunk)
+    package_md5 = md5(package)
     lines = [f"data.{i:03}.zip {md5(chunk)} {len(chunk)}" for i, chunk in enumerate(chunks, 1)]
-    write(os.path.join(out, "parts_md5.txt"), "\n".join(lines + [f"ClientAll.zip {md5(package)}"]) + "\n")
-    write(os.path.join(out, "url.txt"), "\n".join([str(mirrors)] + prefixes + [str(parts), md5(package)]) + "\n")
+    write(os.path.join(out, "parts_md5.txt"), "\n".join(lines + [f"ClientAll.zip {package_md5}"]) + "\n")
+    write(os.path.join(out, "url.txt"), "\n".join([str(mirrors)] + prefixes + [str(parts), package_md5]) + "\n")
     patch_lines = [base + "patch/"]
     if patch:
         data = zip_folder(patch)
-        write(os.path.join(out, "patch", md5(data) + ".zip"), data)
         patch_lines.append(md5(data))
+        write(os.path.join(out, "patch", patch_lines[1] + ".zip"), data)
     write(os.path.join(out, "patch_url.txt"), "\n".join(patch_lines) + "\n")
 
 
