@@ -259,9 +259,10 @@ namespace LegendLauncher
                                     for (int k = 0; k < cdnCount; k++)
                                         cdnTryOrder.Add(cdnPrefixList[((idx + k - 1) % cdnCount)]);
 
-                                    // A part counts as done only when its MD5 matches the listed
-                                    // one. Every mirror is tried per round, and rounds repeat with
-                                    // a 1.2 s pause until one succeeds.
+                                    // A part counts as done when its MD5 matches the listed one, or
+                                    // once downloaded when none is listed (the joined package's MD5
+                                    // still checks it). Every mirror is tried per round, and rounds
+                                    // repeat with a 1.2 s pause until one succeeds.
                                     while (!success)
                                     {
                                         foreach (var cdnPrefix in cdnTryOrder)
@@ -293,7 +294,7 @@ namespace LegendLauncher
                                                         }
                                                     }
                                                 }
-                                                if (!string.IsNullOrEmpty(expectMd5) && CalcFileMD5(savePath).Equals(expectMd5, StringComparison.OrdinalIgnoreCase))
+                                                if (string.IsNullOrEmpty(expectMd5) || CalcFileMD5(savePath).Equals(expectMd5, StringComparison.OrdinalIgnoreCase))
                                                 {
                                                     success = true;
                                                     break;
@@ -999,8 +1000,11 @@ namespace LegendLauncher
             {
                 using (Stream bgStream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("LegendLauncher.background.jpg"))
                 {
+                    // The image is copied, as one read from a stream needs that stream for its
+                    // whole life.
                     if (bgStream != null)
-                        this.pictureBoxMainBg.Image = Image.FromStream(bgStream);
+                        using (Image bgImage = Image.FromStream(bgStream))
+                            this.pictureBoxMainBg.Image = new Bitmap(bgImage);
                 }
             }
             catch { }
