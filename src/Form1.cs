@@ -281,7 +281,6 @@ namespace LegendLauncher
                                                     {
                                                         byte[] buffer = new byte[81920];
                                                         int len;
-                                                        long partDone = 0;
                                                         while ((len = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
                                                         {
                                                             fs.Write(buffer, 0, len);
@@ -290,7 +289,6 @@ namespace LegendLauncher
                                                             // counted again. The timer clamps the percentage for
                                                             // this reason.
                                                             System.Threading.Interlocked.Add(ref totalDownloadedBytes, len);
-                                                            partDone += len;
                                                         }
                                                     }
                                                 }
@@ -461,7 +459,7 @@ namespace LegendLauncher
         {
             using (var wc = new WebClient())
             {
-                string text = await wc.DownloadStringTaskAsync(url);
+                await wc.DownloadStringTaskAsync(url);
             }
         }
 
