@@ -152,7 +152,7 @@ namespace LegendLauncher
         /// is optional and skipped when it does not parse. A "ClientAll.zip &lt;md5&gt;" line gives
         /// the package MD5. Duplicate names keep the last line.
         /// </summary>
-        private (Dictionary<string, string>, Dictionary<string, long>, string) GetPartsMd5ListFromFile(string filePath)
+        private (Dictionary<string, string> partsMd5, Dictionary<string, long> partsSize, string clientAllMd5) GetPartsMd5ListFromFile(string filePath)
         {
             var partsMd5 = new Dictionary<string, string>();
             var partsSize = new Dictionary<string, long>();
@@ -645,14 +645,14 @@ namespace LegendLauncher
 
                     // Parts listed without a size add 0 here, so totals are exact only when every
                     // line carries a size.
-                    totalFileBytes = parts.Item2.Values.Sum();
+                    totalFileBytes = parts.partsSize.Values.Sum();
                     totalDownloadedBytes = 0;
                     lastDownloadedBytes = 0;
 
                     statusPrefix = "正在多线程下载分卷包...";
                     isDownloading = true;
                     lblStatus.Text = statusPrefix + "  速度: 0.00 MB/s";
-                    await DownloadAllParts(fullCdnPrefixList, parts.Item1, parts.Item2, fullPartCount, "data", "Parts", "全量");
+                    await DownloadAllParts(fullCdnPrefixList, parts.partsMd5, parts.partsSize, fullPartCount, "data", "Parts", "全量");
                     isDownloading = false;
                     lblStatus.Text = "正在合并分卷和解压...";
                     // Joining, hashing and extracting run on a worker thread to keep the window
